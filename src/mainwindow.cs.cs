@@ -34,7 +34,7 @@ namespace Ume
         public static RoutedCommand LeftRoutedCommand = new RoutedCommand();
         public static RoutedCommand RightRoutedCommand = new RoutedCommand();
 
-        private const string APP_VERSION = "1.2ALPHA";
+        internal const string APP_VERSION = "1.2ALPHA";
         private string Current_Open_File = "";
         private int DocumentState = (int)DOCUMENT_STATE.NO_PROMPT;
         private string currentRichTextBox = null;
