@@ -494,6 +494,7 @@ namespace Ume
             ToolBarEditTitle.IsEnabled = true;
             ToolBarImage.IsEnabled = true;
             ToolBarDelete.IsEnabled = true;
+            toggleMenuItems();
         }
         #endregion Toggling
 
