@@ -464,12 +464,14 @@ namespace Ume
                     MenuMoveItemUp.IsEnabled = false;
                     ToolBarUp.IsEnabled = false;
                     ToolBarIndent.IsEnabled = false;
+                    MenuIndent.IsEnabled = false;
                 }
                 else
                 {
                     MenuMoveItemUp.IsEnabled = true;
                     ToolBarUp.IsEnabled = true;
                     ToolBarIndent.IsEnabled = true;
+                    MenuIndent.IsEnabled = true;
                 }
             }
 
