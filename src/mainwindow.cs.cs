@@ -105,9 +105,8 @@ namespace Ume
                 Current_Open_File = openFile;
                 this.Title = "Ume Outliner - " + openFile;
                 MainTree.Items.Clear();
-                OpenTree(openFile);
                 Marked = false;
-                DocumentState = (int)DOCUMENT_STATE.NO_PROMPT_SAVE;
+                DocumentState = (int)(OpenTree(openFile) ? DOCUMENT_STATE.NO_PROMPT_SAVE : DOCUMENT_STATE.PROMPT_SAVE_AS);
             }
         }
         
@@ -532,6 +531,8 @@ namespace Ume
                         ResetMenus(); 
                     }
 
+                    UpdateDirtyState();
+
                     break;
                 }
                 
@@ -554,6 +555,7 @@ namespace Ume
             if(tw.DialogResult == true)
             {
                 selectedItemFromTree.Header = tw.TitleText.Text;
+                UpdateDirtyState();
             }
 
         }
@@ -678,9 +680,10 @@ namespace Ume
                 if (Marked == false)
                 {
                     Title += "*";
-                    MarkDirty = true;
                     Marked = true;
                 }
+
+                MarkDirty = true;
             }
         }
 
@@ -931,6 +934,11 @@ namespace Ume
             FontChooser cw = new FontChooser(richContent);
             cw.Owner = this;
             cw.ShowDialog();
+
+            if (cw.DialogResult == true)
+            {
+                UpdateDirtyState();
+            }
         }
 
         private void Save_Click(object sender, RoutedEventArgs e)
@@ -939,6 +947,8 @@ namespace Ume
             {
                 SaveTree(Current_Open_File);
                 this.Title = "Ume Outliner " + Current_Open_File;
+                MarkDirty = false;
+                Marked = false;
                 return;
             }
 
@@ -962,6 +972,8 @@ namespace Ume
                 SaveTree(filename);
                 this.Title = "Ume Outliner - " + filename;
                 DocumentState = (int)DOCUMENT_STATE.NO_PROMPT_SAVE;
+                MarkDirty = false;
+                Marked = false;
             }
         }
 
@@ -990,7 +1002,7 @@ namespace Ume
 
         private void Open_Click(object sender, RoutedEventArgs e)
         {
-            if (this.DocumentState == (int)DOCUMENT_STATE.PROMPT_SAVE_AS)
+            if (MarkDirty == true)
             {
                 string messageBoxText = "Do you want to save changes?";
                 string caption = "Ume Outliner";
@@ -1008,6 +1020,11 @@ namespace Ume
                             else
                             {
                                 SaveAs_Click(sender, e);
+
+                                if (DocumentState != (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+                                {
+                                    return;
+                                }
                             }
 
                             break;
@@ -1038,14 +1055,14 @@ namespace Ume
                 this.Title = "Ume Outliner - " + filename;
                 MainTree.Items.Clear();
                 Marked = false;
-                OpenTree(filename);
-                DocumentState = (int)DOCUMENT_STATE.NO_PROMPT_SAVE;
+                MarkDirty = false;
+                DocumentState = (int)(OpenTree(filename) ? DOCUMENT_STATE.NO_PROMPT_SAVE : DOCUMENT_STATE.PROMPT_SAVE_AS);
             }
 
 
         }
 
-        private void OpenTree(string filename)
+        private bool OpenTree(string filename)
         {
             try
             {
@@ -1087,10 +1104,13 @@ namespace Ume
                     rt.UpdateLayout();
                     rt.Focus();
                 }
+
+                return true;
             }
             catch (Exception e)
             {
                 MessageBox.Show("There was an error loading this file:\n" + e.Message);
+                return false;
             }
         }
 
@@ -1205,6 +1225,11 @@ namespace Ume
                            else
                            {
                                 SaveAs_Click(sender, e);
+
+                                if (DocumentState != (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+                                {
+                                    return;
+                                }
                            }
 
                             break;
@@ -1257,8 +1282,9 @@ namespace Ume
                 img.Width = bi.Width;
                 img.Height = bi.Height;
 
-                InlineUIContainer ui = new InlineUIContainer(img, tp);
+                InlineUIContainer ui = new InlineUIContainer(img);
                 tp.Paragraph.Inlines.Add(ui);
+                UpdateDirtyState();
                 
             }
         }
@@ -1420,7 +1446,7 @@ namespace Ume
                     case MessageBoxResult.Yes:
                         {
                             SaveAsDialog();
-                            e.Cancel = false;
+                            e.Cancel = DocumentState != (int)DOCUMENT_STATE.NO_PROMPT_SAVE;
                             break;
                         }
                     case MessageBoxResult.No:
@@ -1458,6 +1484,7 @@ namespace Ume
             }
 
             richContent.Selection.ApplyPropertyValue(Inline.TextDecorationsProperty, currentTextDecorationCollection);
+            UpdateDirtyState();
 
         }
 
@@ -1505,6 +1532,8 @@ namespace Ume
                 contentFocus.UpdateLayout();
                 contentFocus.Focus();
             }
+
+            UpdateDirtyState();
         }
 
         private void MenuSplit_Click(object sender, RoutedEventArgs e)
@@ -1552,6 +1581,8 @@ namespace Ume
                 newRtf.UpdateLayout();
                 newRtf.Focus();
             }
+
+            UpdateDirtyState();
         }
         #endregion Menu Actions
     }
