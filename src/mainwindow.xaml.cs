@@ -36,7 +36,7 @@ namespace Ume
 
         internal const string APP_VERSION = "1.2ALPHA";
         private string Current_Open_File = "";
-        private int DocumentState = (int)DOCUMENT_STATE.NO_PROMPT;
+        private DOCUMENT_STATE DocumentState = DOCUMENT_STATE.NO_PROMPT;
         private string currentRichTextBox = null;
         private int rtboxIndex = 0;
         private bool MenuState = false;
@@ -106,7 +106,7 @@ namespace Ume
                 this.Title = "Ume Outliner - " + openFile;
                 MainTree.Items.Clear();
                 Marked = false;
-                DocumentState = (int)(OpenTree(openFile) ? DOCUMENT_STATE.NO_PROMPT_SAVE : DOCUMENT_STATE.PROMPT_SAVE_AS);
+                DocumentState = OpenTree(openFile) ? DOCUMENT_STATE.NO_PROMPT_SAVE : DOCUMENT_STATE.PROMPT_SAVE_AS;
             }
         }
         
@@ -398,7 +398,7 @@ namespace Ume
             ToolBarDelete.IsEnabled = false;
             ToolBarStrike.IsEnabled = false;
             ToolBarEditTitle.IsEnabled = false;
-            ToolBarDown.IsEnabled = false; ;
+            ToolBarDown.IsEnabled = false;
 
             MenuAddChild.IsEnabled = false;
             MenuFont.IsEnabled = false;
@@ -631,9 +631,9 @@ namespace Ume
 
             MenuState = false;
 
-            if (DocumentState != (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+            if (DocumentState != DOCUMENT_STATE.NO_PROMPT_SAVE)
             {
-                this.DocumentState = (int)DOCUMENT_STATE.PROMPT_SAVE_AS;
+                this.DocumentState = DOCUMENT_STATE.PROMPT_SAVE_AS;
             }
 
             toggleMenuItems();
@@ -905,7 +905,7 @@ namespace Ume
             }
             else if (selectedItemFromTree.Parent is TreeViewItem)
             {
-                DependencyObject parent = selectedItemFromTree.Parent as DependencyObject;
+                DependencyObject parent = selectedItemFromTree.Parent;
                 TreeViewItem parentItem = parent as TreeViewItem;
 
                 if (parentItem != null)
@@ -943,7 +943,7 @@ namespace Ume
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            if (DocumentState == (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+            if (DocumentState == DOCUMENT_STATE.NO_PROMPT_SAVE)
             {
                 SaveTree(Current_Open_File);
                 this.Title = "Ume Outliner " + Current_Open_File;
@@ -971,7 +971,7 @@ namespace Ume
                 Current_Open_File = filename;
                 SaveTree(filename);
                 this.Title = "Ume Outliner - " + filename;
-                DocumentState = (int)DOCUMENT_STATE.NO_PROMPT_SAVE;
+                DocumentState = DOCUMENT_STATE.NO_PROMPT_SAVE;
                 MarkDirty = false;
                 Marked = false;
             }
@@ -1013,7 +1013,7 @@ namespace Ume
                 {
                     case MessageBoxResult.Yes:
                         {
-                            if (DocumentState == (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+                            if (DocumentState == DOCUMENT_STATE.NO_PROMPT_SAVE)
                             {
                                 SaveTree(Current_Open_File);
                             }
@@ -1021,7 +1021,7 @@ namespace Ume
                             {
                                 SaveAs_Click(sender, e);
 
-                                if (DocumentState != (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+                                if (DocumentState != DOCUMENT_STATE.NO_PROMPT_SAVE)
                                 {
                                     return;
                                 }
@@ -1056,7 +1056,7 @@ namespace Ume
                 MainTree.Items.Clear();
                 Marked = false;
                 MarkDirty = false;
-                DocumentState = (int)(OpenTree(filename) ? DOCUMENT_STATE.NO_PROMPT_SAVE : DOCUMENT_STATE.PROMPT_SAVE_AS);
+                DocumentState = OpenTree(filename) ? DOCUMENT_STATE.NO_PROMPT_SAVE : DOCUMENT_STATE.PROMPT_SAVE_AS;
             }
 
 
@@ -1218,7 +1218,7 @@ namespace Ume
                  {
                       case MessageBoxResult.Yes:
                       {
-                           if (DocumentState == (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+                           if (DocumentState == DOCUMENT_STATE.NO_PROMPT_SAVE)
                            {
                                 SaveTree(Current_Open_File);
                            }
@@ -1226,7 +1226,7 @@ namespace Ume
                            {
                                 SaveAs_Click(sender, e);
 
-                                if (DocumentState != (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+                                if (DocumentState != DOCUMENT_STATE.NO_PROMPT_SAVE)
                                 {
                                     return;
                                 }
@@ -1249,7 +1249,7 @@ namespace Ume
             MainTree.Items.Clear();
             MarkDirty = false;
             Marked = false;
-            DocumentState = (int)DOCUMENT_STATE.NO_PROMPT;
+            DocumentState = DOCUMENT_STATE.NO_PROMPT;
             ResetMenus();
         }
 
@@ -1405,7 +1405,7 @@ namespace Ume
         {
             string messageBoxText;
 
-            if (DocumentState == (int)DOCUMENT_STATE.NO_PROMPT_SAVE)
+            if (DocumentState == DOCUMENT_STATE.NO_PROMPT_SAVE)
             {
                 if (Marked == true && Current_Open_File != "")
                 {
@@ -1435,7 +1435,7 @@ namespace Ume
                 }
             }
 
-            if (DocumentState == (int)DOCUMENT_STATE.PROMPT_SAVE_AS)
+            if (DocumentState == DOCUMENT_STATE.PROMPT_SAVE_AS)
             {
                 messageBoxText = "Do you want to save changes?";
                 MessageBoxButton button = MessageBoxButton.YesNoCancel;
@@ -1446,7 +1446,7 @@ namespace Ume
                     case MessageBoxResult.Yes:
                         {
                             SaveAsDialog();
-                            e.Cancel = DocumentState != (int)DOCUMENT_STATE.NO_PROMPT_SAVE;
+                            e.Cancel = DocumentState != DOCUMENT_STATE.NO_PROMPT_SAVE;
                             break;
                         }
                     case MessageBoxResult.No:
