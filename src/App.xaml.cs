@@ -12,7 +12,7 @@ namespace Ume
             // MainWindow opens this file when it has loaded
             if (e.Args.Length > 0)
             {
-                Properties["ArbitraryArgName"] = e.Args[0];
+                Properties["StartupFile"] = e.Args[0];
             }
         }
     }

@@ -93,9 +93,9 @@ namespace Ume
 
         private void MainApp_Loaded(object sender, RoutedEventArgs e)
         {
-            if (Application.Current.Properties["ArbitraryArgName"] != null)
+            if (Application.Current.Properties["StartupFile"] != null)
             {
-                string openFile = Application.Current.Properties["ArbitraryArgName"].ToString();
+                string openFile = Application.Current.Properties["StartupFile"].ToString();
                 if (System.IO.File.Exists(openFile) == false)
                 {
                     MessageBox.Show("The file: " + openFile + " does not exist.");
@@ -234,7 +234,7 @@ namespace Ume
             return false;
         }
 
-        private TreeViewItem CreateNewItem(string title, string xaml)
+        private TreeViewItem CreateNewItem(string title, string rtf)
         {
             TreeViewItem newItem = CreateNewItem();
             newItem.Header = title;
@@ -243,7 +243,7 @@ namespace Ume
             if (newContent != null)
             {
                 // load parsed RTF data to RichTextbox here....
-                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(xaml);
+                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(rtf);
                 MemoryStream memStream = new System.IO.MemoryStream(byteArray);
                 TextRange rtfRange = new TextRange(newContent.Document.ContentStart, newContent.Document.ContentEnd);
                 rtfRange.Load(memStream, DataFormats.Rtf);
@@ -267,7 +267,7 @@ namespace Ume
 
             newContent.PreviewKeyDown += new KeyEventHandler(rtb_PreviewKeyDown);
             newContent.AcceptsReturn = true;
-            newContent.PreviewMouseDown += new MouseButtonEventHandler(rtbox_item_MouseEnter);
+            newContent.PreviewMouseDown += new MouseButtonEventHandler(rtb_PreviewMouseDown);
 
             newContent.Name = "rtbox" + rtboxIndex;
             newItem.Name = "Item_" + rtboxIndex;
@@ -657,7 +657,7 @@ namespace Ume
             MenuInsertLink.IsEnabled = isEnabled;
         }
 
-        private void rtbox_item_MouseEnter(object sender, RoutedEventArgs e)
+        private void rtb_PreviewMouseDown(object sender, RoutedEventArgs e)
         {
             RichTextBox rtbox = (RichTextBox)sender;
 
