@@ -765,9 +765,7 @@ namespace Ume
                         parentItem.Items.Remove(selectedItemFromTree);
 
                         MainTree.Items.Insert(index + 1, selectedItemFromTree);
-                        int newIndex = MainTree.Items.IndexOf(selectedItemFromTree);
-                        TreeViewItem reshufllude = MainTree.Items[newIndex] as TreeViewItem;
-                        reshufllude.IsSelected = true;
+                        selectedItemFromTree.IsSelected = true;
                         IgnoreFocus = false;
 
                         MarkDirty = false;
